@@ -199,8 +199,8 @@ namespace ObleRio
             var sep = new Panel { Size = new Size(640, 3), Margin = new Padding(0, 14, 0, 10) };
             // Same 62 percent red/yellow split as the main stripe; the yellow rectangle is drawn
             // from the split to the full width, and the panel edge clips the excess.
-            sep.Paint += (s, e) => { e.Graphics.FillRectangle(new SolidBrush(Ky.Red), 0, 0, sep.Width * 62 / 100, 3);
-                                     e.Graphics.FillRectangle(new SolidBrush(Ky.Yellow), sep.Width * 62 / 100, 0, sep.Width, 3); };
+            sep.Paint += (s, e) => { using (var b = new SolidBrush(Ky.Red)) e.Graphics.FillRectangle(b, 0, 0, sep.Width * 62 / 100, 3);
+                                     using (var b = new SolidBrush(Ky.Yellow)) e.Graphics.FillRectangle(b, sep.Width * 62 / 100, 0, sep.Width, 3); };
             root.Controls.Add(sep);
             root.Controls.Add(L("ObleRio – 1C proqramlaşdırma və təhsil mərkəzi", Ky.UiBold, Ky.Red, 640, new Padding(0, 0, 0, 6)));
             root.Controls.Add(L("ObleRio Bakıda fəaliyyət göstərən komandadır: 1C proqramlaşdırma, sistem inteqrasiyası, n8n əsaslı biznes avtomatlaşdırması və 1C təlimləri (fərdi və korporativ kurslar) üzrə xidmət göstərir.", Ky.UiFont, Ky.Dark, 640, new Padding(0, 0, 0, 8)));
