@@ -12,7 +12,7 @@ namespace ObleRio.PaylamaAcici
 {
     public class MainForm : KyForm
     {
-        const string AboutText = ""+
+        const string AboutText =
             "1C platforma və ya konfiqurasiya paylamasını (1cv8.efd, setup.exe, template qovluğu) açmadan onun tərkibini göstərir: versiya, paylama növü, şablon faylları və daxili fayllar.\n\n" +
             "Hansı versiyanın quraşdırılacağını, paylamanın tam olub-olmadığını və quraşdırma yolunu yoxlamaq üçün. Tamamilə oflayn işləyir — faylı yalnız oxuyur, heç nə quraşdırmır.";
 
@@ -127,7 +127,7 @@ namespace ObleRio.PaylamaAcici
                 {
                     // Fallback version from the path itself, accepting dots or underscores:
                     // "8_3_27_1486" becomes 8.3.27.1486.
-                    var m = Regex.Match(Path.GetFileName(p) + " " + p.ToString(), @"(\d+[._]\d+[._]\d+[._]\d+)");
+                    var m = Regex.Match(Path.GetFileName(p) + " " + p, @"(\d+[._]\d+[._]\d+[._]\d+)");
                     if (m.Success) ver = m.Groups[1].Value.Replace('_', '.');
                 }
                 bool isPlatform = entries.Any(x => x.Item1.IndexOf("1cv8", StringComparison.OrdinalIgnoreCase) >= 0 || x.Item1.IndexOf("setup", StringComparison.OrdinalIgnoreCase) >= 0)
