@@ -218,11 +218,11 @@ namespace ObleRio
             Controls.Add(root);
         }
 
-        static Label L(string t, Font n, Color p, int w, Padding v)
+        static Label L(string text, Font font, Color color, int width, Padding margin)
         {
-            // MaximumSize with height 0 caps the width at w while leaving the height free, so long
+            // MaximumSize with height 0 caps only the width and leaves the height free, so long
             // text wraps onto more lines.
-            return new Label { Text = t, Font = n, ForeColor = p, AutoSize = true, MaximumSize = new Size(w, 0), Margin = v };
+            return new Label { Text = text, Font = font, ForeColor = color, AutoSize = true, MaximumSize = new Size(width, 0), Margin = margin };
         }
     }
 }
