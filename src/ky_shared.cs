@@ -113,7 +113,7 @@ namespace ObleRio
                     Form target = ShotTarget ?? this;
                     // With "--kyabout" the about window is shown modeless over this form and
                     // becomes the capture target in place of ShotTarget or the form.
-                    if (about) { var ky = new KyAbout(_title, _subtitle, _aboutText) { StartPosition = FormStartPosition.CenterParent }; ky.Show(this); target = ky; await Task.Delay(800); }
+                    if (about) { var aboutWindow = new KyAbout(_title, _subtitle, _aboutText) { StartPosition = FormStartPosition.CenterParent }; aboutWindow.Show(this); target = aboutWindow; await Task.Delay(800); }
                     // TopMost and Activate bring the target to the front, because CopyFromScreen
                     // copies whatever pixels are on screen, including any overlapping window.
                     target.TopMost = true;

@@ -140,7 +140,7 @@ namespace ObleRio.PaylamaAcici
                       zipOk ? "Arxiv paylaması (ZIP tərkibli)" : "Naməlum / sıxılmamış paylama";
                 if (sablon.Length == 0) sablon = isConfig ? "Konfiqurasiya təhvili" : (isPlatform ? "1C:Enterprise platforması" : "—");
 
-                foreach (var e2 in entries) _grid.Rows.Add(e2.Item1, e2.Item2, Ky.Hr(e2.Item3));
+                foreach (var entry in entries) _grid.Rows.Add(entry.Item1, entry.Item2, Ky.Hr(entry.Item3));
                 // With no entries listed, one placeholder row shows the size of the whole file.
                 if (entries.Count == 0) _grid.Rows.Add("(fayl sıxılmış/binary paylamadır — daxili siyahı oxunmadı)", "—", Ky.Hr(fi.Length));
 
@@ -186,7 +186,7 @@ namespace ObleRio.PaylamaAcici
                 Tuple.Create("adminstallrelease.mft", "Manifest (.mft)", 980L),
                 Tuple.Create("1049/license.txt", "Mətn", 18432L),
             };
-            foreach (var i in items) _grid.Rows.Add(i.Item1, i.Item2, Ky.Hr(i.Item3));
+            foreach (var item in items) _grid.Rows.Add(item.Item1, item.Item2, Ky.Hr(item.Item3));
             SetInfo("8.3.27.1486", "Platforma paylaması (1cv8)", "1C:Enterprise platforması (x64)",
                     items.Length + " fayl · cəmi " + Ky.Hr(items.Sum(x => x.Item3)), @"D:\1C_Distr\8.3.27.1486\1cv8.efd");
             Status = "Nümunə: 1C:Enterprise platforması · versiya 8.3.27.1486 · 6 fayl";
