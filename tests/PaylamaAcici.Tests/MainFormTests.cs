@@ -167,6 +167,10 @@ namespace ObleRio.PaylamaAcici.Tests
             {
                 When(w => w.Text == "Open", d =>
                 {
+                    // Mono's dialog reopens in the folder it saved last, or in ~/Desktop once that is
+                    // gone, and refuses any name while its folder is missing; the home folder exists.
+                    ClickAt(All(d).First(c => c.Text == "Personal"), new Point(10, 10));
+                    Pump(() => All(d).OfType<ComboBox>().Any(c => c.Text == "Personal folder"));
                     All(d).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
                     Find<Button>(d, "Open").PerformClick();
                 });
